@@ -1,0 +1,251 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Globalization;
+using System.IO;
+using System.Reflection;
+using System.Resources;
+using System.Runtime.ConstrainedExecution;
+using System.Runtime.InteropServices;
+using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
+using System.Runtime.Hosting;
+using System.Security;
+using System.Security.Permissions;
+using System.Text;
+using System.Threading;
+namespace Lantevan.WinNcc.NativeInterop
+{
+    // Type Lantevan.WinNcc.NativeInterop.VeldetoApiWrapper
+        public static class VeldetoApiWrapper
+        {
+            // Fields
+            private static string envelopeFileExtension_;
+
+            // Methods
+            internal static string GetVeldetoReturnCodeExplanation(int returnCode)
+            {
+                return Helper.GetStringFromNativeResources((uint) returnCode);
+            }
+        }
+
+    // Type Lantevan.WinNcc.NativeInterop.Archiver
+        internal static class Archiver
+        {
+            // Fields
+            private static string archiveFileExtension_;
+
+            // Methods
+            [DllImport("unlha32.dll", CallingConvention=CallingConvention.StdCall, EntryPoint="Unlha", CharSet=CharSet.Ansi), MethodImpl(MethodImplOptions.PreserveSig)]
+            private static extern int Unlha(IntPtr hwnd, string cmdLine, StringBuilder output, uint outputSize);
+            internal static void Archive(string sourceDirectoryPath, string archiveFilePath)
+            {
+                if (!Directory.Exists(sourceDirectoryPath))
+                {
+                    throw new ArgumentException(VeldetoApiWrapper.GetVeldetoReturnCodeExplanation(8), "sourceDirectoryPath");
+                }
+                if (string.IsNullOrEmpty(Path.GetFileName(archiveFilePath)))
+                {
+                    throw new ArgumentException(VeldetoApiWrapper.GetVeldetoReturnCodeExplanation(0xb7), "archiveFilePath");
+                }
+                string fullPath = Path.GetFullPath(sourceDirectoryPath);
+                string str2 = null;
+                int num3;
+                string s = null;
+                string path = Path.GetFullPath(archiveFilePath);
+                string str5 = null;
+                string str8;
+                StringBuilder output = null;
+                string directoryName = Path.GetDirectoryName(path);
+                // The working directory is moved to the archive's target folder before the
+                // temporary copy is made, so the GUID-named copy and the GUID-named archive are
+                // created there as relative paths and the command line holds only those short
+                // names.
+                string text3 = Helper.ChangeCurrentDirectory(directoryName);
+                str2 = Helper.GenerateUniqueFileName();
+                // The source is copied rather than archived in place, so the stored paths are
+                // relative to a throwaway folder and the caller's tree is never touched by the
+                // archiver.
+                Helper.CopyDirectory(fullPath, str2);
+                // The extension is read once from the managed resources and cached in a static
+                // field shared by Archive and Extract.
+                if (string.IsNullOrEmpty(archiveFileExtension_))
+                {
+                    archiveFileExtension_ = Helper.GetStringFromManagedResources("ArchiveFileExtension");
+                }
+                s = Helper.GenerateUniqueFileName() + archiveFileExtension_;
+                try
+                {
+                    // The output buffer holds 0xffff characters and its capacity is passed as the
+                    // size, so the native call never writes past it.
+                    output = new StringBuilder(0xffff);
+                    // The trailing backslash after the folder name is kept inside the quotes, so
+                    // the argument names the folder itself; for a copy named "abc" the tail is
+                    // "abc\".
+                    str5 = "a /r /x /n /gm /m /a \"" + s + "\" \"" + str2 + @"\" + "\"";
+                    // A nonzero return means the archiver failed; its numeric code is formatted
+                    // into the message after the native-resource explanation text.
+                    num3 = Unlha(IntPtr.Zero, str5, output, (uint)output.Capacity);
+                    if (0 != num3)
+                    {
+                        str8 = string.Format(Helper.GetStringFromManagedResources("ArchiveFunctionErrorCode"), num3);
+                        throw new Exception(VeldetoApiWrapper.GetVeldetoReturnCodeExplanation(0x46) + " " + str8);
+                    }
+                    // The finished archive is moved only after success, so a failed run never
+                    // leaves a partial file at the requested path; File.Move throws if that path
+                    // already exists.
+                    File.Move(s, path);
+                }
+                finally
+                {
+                    // This cleanup runs whether or not archiving succeeded, and restoring the
+                    // previous working directory comes last so the relative GUID names still
+                    // resolve during deletion.
+                    if (Directory.Exists(str2))
+                    {
+                        Directory.Delete(str2, true);
+                    }
+                    Helper.ChangeCurrentDirectory(text3);
+                }
+            }
+
+            internal static void Extract(string archiveFilePath, string destinationDirectoryPath)
+            {
+                if (!File.Exists(archiveFilePath))
+                {
+                    throw new ArgumentException(VeldetoApiWrapper.GetVeldetoReturnCodeExplanation(4), "archiveFilePath");
+                }
+                string fullPath = Path.GetFullPath(archiveFilePath);
+                string str2 = null;
+                int num3;
+                string str4 = null;
+                StringBuilder output = null;
+                string str6 = null;
+                // Everything relative below resolves against the destination, so the archive copy
+                // and the extracted files both land there; the directory is created if it does not
+                // exist.
+                string text3 = Helper.ChangeCurrentDirectory(Path.GetFullPath(destinationDirectoryPath));
+                if (string.IsNullOrEmpty(archiveFileExtension_))
+                {
+                    archiveFileExtension_ = Helper.GetStringFromManagedResources("ArchiveFileExtension");
+                }
+                str2 = Helper.GenerateUniqueFileName() + archiveFileExtension_;
+                // The archive is copied under a GUID name into the destination first, so the
+                // command line never carries the caller's path, and the copy is removed in the
+                // finally block even if extraction fails.
+                File.Copy(fullPath, str2);
+                try
+                {
+                    output = new StringBuilder(0xffff);
+                    str6 = "e /x /c /n /gm /m /a \"" + str2 + "\"";
+                    num3 = Unlha(IntPtr.Zero, str6, output, (uint)output.Capacity);
+                    if (0 != num3)
+                    {
+                        str4 = string.Format(Helper.GetStringFromManagedResources("ArchiveFunctionErrorCode"), num3);
+                        throw new Exception(VeldetoApiWrapper.GetVeldetoReturnCodeExplanation(0x45) + " " + str4);
+                    }
+                }
+                finally
+                {
+                    if (File.Exists(str2))
+                    {
+                        File.Delete(str2);
+                    }
+                    Helper.ChangeCurrentDirectory(text3);
+                }
+            }
+        }
+
+    // Type Lantevan.WinNcc.NativeInterop.Helper
+        internal static class Helper
+        {
+            // Methods
+            [DllImport("user32.dll", SetLastError=true, CharSet=CharSet.Auto, EntryPoint="LoadString", CallingConvention=CallingConvention.StdCall), MethodImpl(MethodImplOptions.PreserveSig)]
+            private static extern int LoadString(IntPtr moduleHandle, uint stringID, StringBuilder buffer, uint bufferSize);
+            /// <summary>
+            /// Returns the directory that was current before the call, so callers can pass it back
+            /// to restore it; a null or empty path leaves the current directory unchanged.
+            /// </summary>
+            internal static string ChangeCurrentDirectory(string newCurrentDirectoryPath)
+            {
+                string currentDirectory = Directory.GetCurrentDirectory();
+                if (!string.IsNullOrEmpty(newCurrentDirectoryPath))
+                {
+                    if (!Directory.Exists(newCurrentDirectoryPath))
+                    {
+                        Directory.CreateDirectory(newCurrentDirectoryPath);
+                    }
+                    Directory.SetCurrentDirectory(newCurrentDirectoryPath);
+                }
+                return currentDirectory;
+            }
+
+            private static void CopyAllDirectoryContents(DirectoryInfo sourceDI, DirectoryInfo targetDI)
+            {
+                if (!Directory.Exists(targetDI.FullName))
+                {
+                    Directory.CreateDirectory(targetDI.FullName);
+                }
+                FileInfo[] files = sourceDI.GetFiles();
+                for (int i = 0; i < files.Length; i++)
+                {
+                    FileInfo info = files[i];
+                    // Existing files in the target are overwritten.
+                    info.CopyTo(Path.Combine(targetDI.FullName, info.Name), true);
+                }
+                DirectoryInfo[] directories = sourceDI.GetDirectories();
+                for (int j = 0; j < directories.Length; j++)
+                {
+                    DirectoryInfo info3 = directories[j];
+                    // Skips the target folder when it lies inside the source, which stops the copy
+                    // from descending into its own output without end.
+                    if (info3.FullName != targetDI.FullName)
+                    {
+                        DirectoryInfo target = targetDI.CreateSubdirectory(info3.Name);
+                        CopyAllDirectoryContents(info3, target);
+                    }
+                }
+            }
+
+            internal static void CopyDirectory(string sourceDirectoryPath, string targetDirectoryPath)
+            {
+                if (!Directory.Exists(sourceDirectoryPath))
+                {
+                    throw new ArgumentException(VeldetoApiWrapper.GetVeldetoReturnCodeExplanation(8), "sourceDirectoryPath");
+                }
+                DirectoryInfo sourceDI = new DirectoryInfo(sourceDirectoryPath);
+                DirectoryInfo targetDI = new DirectoryInfo(targetDirectoryPath);
+                CopyAllDirectoryContents(sourceDI, targetDI);
+            }
+
+            internal static string GenerateUniqueFileName()
+            {
+                Guid guid = Guid.NewGuid();
+                return guid.ToString();
+            }
+
+            internal static string GetStringFromManagedResources(string stringName)
+            {
+                ResourceManager manager = new ResourceManager("NativeInterop", Assembly.GetExecutingAssembly());
+                CultureInfo currentCulture = Thread.CurrentThread.CurrentCulture;
+                return manager.GetString(stringName, currentCulture);
+            }
+
+            internal static string GetStringFromNativeResources(uint stringID)
+            {
+                IntPtr hINSTANCE = Marshal.GetHINSTANCE(typeof(Helper).Module);
+                // 0x1001 characters leave room for 4096 characters plus the terminating null; the
+                // capacity is passed as the buffer size.
+                StringBuilder buffer = new StringBuilder(0x1001);
+                int num2 = LoadString(hINSTANCE, stringID, buffer, (uint)buffer.Capacity);
+                // LoadString returns 0 when the string ID is missing from this module, and the
+                // Win32 error is then raised as an exception, so a missing explanation text throws
+                // instead of yielding an empty message.
+                if (0 == num2)
+                {
+                    throw new Win32Exception(Marshal.GetLastWin32Error());
+                }
+                return buffer.ToString();
+            }
+        }
+}
