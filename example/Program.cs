@@ -10,7 +10,7 @@ namespace Example
         {
             try
             {
-                switch (args[0])
+                switch (args.Length > 0 ? args[0] : "")
                 {
                     case "archive":
                         Archiver.Archive(args[1], args[2]);
