@@ -130,7 +130,7 @@ static void to_slashes(char *path)
 /* Creates every folder on the way to path, whose separators are '/'. */
 static void make_folders(char *path)
 {
-    for (char *slash = strchr(path + 1, '/'); slash; slash = strchr(slash + 1, '/')) {
+    for (char *slash = strchr(path, '/'); slash; slash = strchr(slash + 1, '/')) {
         *slash = 0;
         mkdir(path, 0777);
         *slash = '/';
