@@ -1,28 +1,14 @@
 /* Stand-in for Windows' unlha32.dll: Unlha writes and restores LHA archives (level-0 headers, -lh0- stored files,
-   -lhd- folders) for the "a" and "e" command lines that Archiver builds. */
+   -lhd- folders) for the "a" and "e" command lines that Archiver builds; it writes nothing to the output
+   buffer, which no caller reads. */
 #include <dirent.h>
 #include <errno.h>
-#include <stdarg.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 #include <sys/stat.h>
 
 enum { UNKNOWN_COMMAND = 1, CANNOT_OPEN, NOT_A_HEADER, UNKNOWN_METHOD, BAD_CRC, CANNOT_WRITE };
-
-static char *report_;
-static unsigned reportSize_, reported_;
-
-static void report(const char *format, ...)
-{
-    va_list arguments;
-    va_start(arguments, format);
-    if (reported_ + 1 < reportSize_) {
-        vsnprintf(report_ + reported_, reportSize_ - reported_, format, arguments);
-        reported_ += strlen(report_ + reported_);
-    }
-    va_end(arguments);
-}
 
 /* CRC-16 with the reflected polynomial 0xa001, as LHA stores it. */
 static unsigned crc16(const unsigned char *data, size_t length)
@@ -78,7 +64,6 @@ static int write_entry(FILE *archive, const char *name, const unsigned char *dat
     header[1] = header_sum(header);
     if (fwrite(header, 1, 24 + nameLength, archive) != 24 + nameLength || fwrite(data, 1, size, archive) != size)
         return CANNOT_WRITE;
-    report("%s %s\n", folder ? "folder" : "stored", name);
     return 0;
 }
 
@@ -176,7 +161,6 @@ static int extract(FILE *archive)
         free(data);
         if (result)
             return result;
-        report("restored %s\n", name);
     }
     return size < 0 && !feof(archive) ? NOT_A_HEADER : 0;
 }
@@ -202,11 +186,8 @@ static const char *next_word(const char *line, char *word, size_t size)
 
 int Unlha(void *hwnd, const char *cmdLine, char *output, unsigned outputSize)
 {
-    (void)hwnd;
+    (void)hwnd, (void)output, (void)outputSize;
     char command[16], archivePath[4096], word[4096];
-    report_ = output;
-    reportSize_ = outputSize;
-    reported_ = 0;
     const char *rest = next_word(cmdLine, command, sizeof command);
     int writing = rest && !strcmp(command, "a");
     if (!rest || (!writing && strcmp(command, "e")))
@@ -232,6 +213,5 @@ int Unlha(void *hwnd, const char *cmdLine, char *output, unsigned outputSize)
         result = extract(archive);
     if (fclose(archive) && !result)
         result = CANNOT_WRITE;
-    report(result ? "failed with code %d\n" : "done\n", result);
     return result;
 }
