@@ -63,19 +63,19 @@ namespace Lantevan.WinNcc.NativeInterop
                 // names.
                 string text3 = Helper.ChangeCurrentDirectory(directoryName);
                 str2 = Helper.GenerateUniqueFileName();
-                // The source is copied rather than archived in place, so the stored paths are
-                // relative to a throwaway folder and the caller's tree is never touched by the
-                // archiver.
-                Helper.CopyDirectory(fullPath, str2);
-                // The extension is read once from the managed resources and cached in a static
-                // field shared by Archive and Extract.
-                if (string.IsNullOrEmpty(archiveFileExtension_))
-                {
-                    archiveFileExtension_ = Helper.GetStringFromManagedResources("ArchiveFileExtension");
-                }
-                s = Helper.GenerateUniqueFileName() + archiveFileExtension_;
                 try
                 {
+                    // The source is copied rather than archived in place, so the stored paths are
+                    // relative to a throwaway folder and the caller's tree is never touched by the
+                    // archiver.
+                    Helper.CopyDirectory(fullPath, str2);
+                    // The extension is read once from the managed resources and cached in a static
+                    // field shared by Archive and Extract.
+                    if (string.IsNullOrEmpty(archiveFileExtension_))
+                    {
+                        archiveFileExtension_ = Helper.GetStringFromManagedResources("ArchiveFileExtension");
+                    }
+                    s = Helper.GenerateUniqueFileName() + archiveFileExtension_;
                     // The output buffer holds 0xffff characters and its capacity is passed as the
                     // size, so the native call never writes past it.
                     output = new StringBuilder(0xffff);
@@ -105,6 +105,10 @@ namespace Lantevan.WinNcc.NativeInterop
                     {
                         Directory.Delete(str2, true);
                     }
+                    if (File.Exists(s))
+                    {
+                        File.Delete(s);
+                    }
                     Helper.ChangeCurrentDirectory(text3);
                 }
             }
@@ -133,9 +137,9 @@ namespace Lantevan.WinNcc.NativeInterop
                 // The archive is copied under a GUID name into the destination first, so the
                 // command line never carries the caller's path, and the copy is removed in the
                 // finally block even if extraction fails.
-                File.Copy(fullPath, str2);
                 try
                 {
+                    File.Copy(fullPath, str2);
                     output = new StringBuilder(0xffff);
                     str6 = "e /x /c /n /gm /m /a \"" + str2 + "\"";
                     num3 = Unlha(IntPtr.Zero, str6, output, (uint)output.Capacity);
@@ -180,7 +184,7 @@ namespace Lantevan.WinNcc.NativeInterop
                 return currentDirectory;
             }
 
-            private static void CopyAllDirectoryContents(DirectoryInfo sourceDI, DirectoryInfo targetDI)
+            private static void CopyAllDirectoryContents(DirectoryInfo sourceDI, DirectoryInfo targetDI, DirectoryInfo rootTargetDI)
             {
                 if (!Directory.Exists(targetDI.FullName))
                 {
@@ -197,12 +201,12 @@ namespace Lantevan.WinNcc.NativeInterop
                 for (int j = 0; j < directories.Length; j++)
                 {
                     DirectoryInfo info3 = directories[j];
-                    // Skips the target folder when it lies inside the source, which stops the copy
-                    // from descending into its own output without end.
-                    if (info3.FullName != targetDI.FullName)
+                    // Skips the copy's own root folder wherever it lies inside the source, which stops
+                    // the copy from descending into its own output without end.
+                    if (info3.FullName != rootTargetDI.FullName)
                     {
                         DirectoryInfo target = targetDI.CreateSubdirectory(info3.Name);
-                        CopyAllDirectoryContents(info3, target);
+                        CopyAllDirectoryContents(info3, target, rootTargetDI);
                     }
                 }
             }
@@ -215,7 +219,7 @@ namespace Lantevan.WinNcc.NativeInterop
                 }
                 DirectoryInfo sourceDI = new DirectoryInfo(sourceDirectoryPath);
                 DirectoryInfo targetDI = new DirectoryInfo(targetDirectoryPath);
-                CopyAllDirectoryContents(sourceDI, targetDI);
+                CopyAllDirectoryContents(sourceDI, targetDI, targetDI);
             }
 
             internal static string GenerateUniqueFileName()

@@ -63,6 +63,24 @@ namespace Lantevan.Integrity.NativeInterop.Tests
         public void ArchiveInsideTheSourceLeavesItsOwnCopyOut()
         {
             AssertRoundTrip(Path.Combine(source_, "folder.lzh"));
+            AssertRoundTrip(Path.Combine(source_, "nested", "folder.lzh"));
+        }
+
+        [Fact]
+        public void AFolderTooDeepToCopyLeavesNothingBehind()
+        {
+            // The copy, made in the deepest folder, outgrows the system's path limit part way.
+            string deep = source_;
+            while (deep.Length < 3000)
+            {
+                deep = Path.Combine(deep, new string('d', 250));
+            }
+            Directory.CreateDirectory(deep);
+            string currentDirectory = Directory.GetCurrentDirectory();
+
+            Assert.ThrowsAny<IOException>(() => Archiver.Archive(source_, Path.Combine(deep, "a.lzh")));
+            Assert.Empty(Directory.GetFileSystemEntries(deep));
+            Assert.Equal(currentDirectory, Directory.GetCurrentDirectory());
         }
 
         private static void AssertRejected(Action job, string paramName, int code)
