@@ -1,42 +1,29 @@
 using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Resources;
-using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
-using System.Runtime.ExceptionServices;
-using System.Runtime.Hosting;
-using System.Security;
-using System.Security.Permissions;
 using System.Text;
 using System.Threading;
 namespace Lantevan.WinNcc.NativeInterop
 {
-    // Type Lantevan.WinNcc.NativeInterop.VeldetoApiWrapper
         public static class VeldetoApiWrapper
         {
-            // Fields
             private static string envelopeFileExtension_;
 
-            // Methods
             internal static string GetVeldetoReturnCodeExplanation(int returnCode)
             {
                 return Helper.GetStringFromNativeResources((uint) returnCode);
             }
         }
 
-    // Type Lantevan.WinNcc.NativeInterop.Archiver
         internal static class Archiver
         {
-            // Fields
             private static string archiveFileExtension_;
 
-            // Methods
-            [DllImport("unlha32.dll", CallingConvention=CallingConvention.StdCall, EntryPoint="Unlha", CharSet=CharSet.Ansi), MethodImpl(MethodImplOptions.PreserveSig)]
+            [DllImport("unlha32.dll", CallingConvention=CallingConvention.StdCall, EntryPoint="Unlha", CharSet=CharSet.Ansi)]
             private static extern int Unlha(IntPtr hwnd, string cmdLine, StringBuilder output, uint outputSize);
             internal static void Archive(string sourceDirectoryPath, string archiveFilePath)
             {
@@ -160,11 +147,9 @@ namespace Lantevan.WinNcc.NativeInterop
             }
         }
 
-    // Type Lantevan.WinNcc.NativeInterop.Helper
         internal static class Helper
         {
-            // Methods
-            [DllImport("user32.dll", SetLastError=true, CharSet=CharSet.Auto, EntryPoint="LoadString", CallingConvention=CallingConvention.StdCall), MethodImpl(MethodImplOptions.PreserveSig)]
+            [DllImport("user32.dll", SetLastError=true, CharSet=CharSet.Auto, EntryPoint="LoadString", CallingConvention=CallingConvention.StdCall)]
             private static extern int LoadString(IntPtr moduleHandle, uint stringID, StringBuilder buffer, uint bufferSize);
             /// <summary>
             /// Returns the directory that was current before the call, so callers can pass it back
