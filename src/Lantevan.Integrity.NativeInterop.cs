@@ -35,68 +35,68 @@ namespace Lantevan.WinNcc.NativeInterop
                 {
                     throw new ArgumentException(VeldetoApiWrapper.GetVeldetoReturnCodeExplanation(0xb7), "archiveFilePath");
                 }
-                string fullPath = Path.GetFullPath(sourceDirectoryPath);
-                string str2 = null;
-                int num3;
-                string s = null;
-                string path = Path.GetFullPath(archiveFilePath);
-                string str5 = null;
-                string str8;
+                string sourceFullPath = Path.GetFullPath(sourceDirectoryPath);
+                string copyDirectoryName = null;
+                int returnCode;
+                string archiveName = null;
+                string archiveFullPath = Path.GetFullPath(archiveFilePath);
+                string commandLine = null;
+                string errorCodeMessage;
                 StringBuilder output = null;
-                string directoryName = Path.GetDirectoryName(path);
+                string directoryName = Path.GetDirectoryName(archiveFullPath);
                 // The working directory is moved to the archive's target folder before the
                 // temporary copy is made, so the GUID-named copy and the GUID-named archive are
                 // created there as relative paths and the command line holds only those short
                 // names.
-                string text3 = Helper.ChangeCurrentDirectory(directoryName);
-                str2 = Helper.GenerateUniqueFileName();
+                string previousDirectory = Helper.ChangeCurrentDirectory(directoryName);
+                copyDirectoryName = Helper.GenerateUniqueFileName();
                 try
                 {
                     // The source is copied rather than archived in place, so the stored paths are
                     // relative to a throwaway folder and the caller's tree is never touched by the
                     // archiver.
-                    Helper.CopyDirectory(fullPath, str2);
+                    Helper.CopyDirectory(sourceFullPath, copyDirectoryName);
                     // The extension is read once from the managed resources and cached in a static
                     // field shared by Archive and Extract.
                     if (string.IsNullOrEmpty(archiveFileExtension_))
                     {
                         archiveFileExtension_ = Helper.GetStringFromManagedResources("ArchiveFileExtension");
                     }
-                    s = Helper.GenerateUniqueFileName() + archiveFileExtension_;
+                    archiveName = Helper.GenerateUniqueFileName() + archiveFileExtension_;
                     // The output buffer holds 0xffff characters and its capacity is passed as the
                     // size, so the native call never writes past it.
                     output = new StringBuilder(0xffff);
                     // The trailing backslash after the folder name is kept inside the quotes, so
                     // the argument names the folder itself; for a copy named "abc" the tail is
                     // "abc\".
-                    str5 = "a /r /x /n /gm /m /a \"" + s + "\" \"" + str2 + @"\" + "\"";
+                    commandLine = "a /r /x /n /gm /m /a \"" + archiveName + "\" \"" + copyDirectoryName + @"\" + "\"";
                     // A nonzero return means the archiver failed; its numeric code is formatted
                     // into the message after the native-resource explanation text.
-                    num3 = Unlha(IntPtr.Zero, str5, output, (uint)output.Capacity);
-                    if (0 != num3)
+                    returnCode = Unlha(IntPtr.Zero, commandLine, output, (uint)output.Capacity);
+                    if (0 != returnCode)
                     {
-                        str8 = string.Format(Helper.GetStringFromManagedResources("ArchiveFunctionErrorCode"), num3);
-                        throw new Exception(VeldetoApiWrapper.GetVeldetoReturnCodeExplanation(0x46) + " " + str8);
+                        errorCodeMessage = string.Format(Helper.GetStringFromManagedResources("ArchiveFunctionErrorCode"), returnCode);
+                        throw new Exception(VeldetoApiWrapper.GetVeldetoReturnCodeExplanation(0x46) + " " + errorCodeMessage);
                     }
                     // The finished archive is moved only after success, so a failed run never
                     // leaves a partial file at the requested path; File.Move throws if that path
                     // already exists.
-                    File.Move(s, path);
+                    File.Move(archiveName, archiveFullPath);
                 }
                 finally
                 {
                     // This cleanup runs whether or not archiving succeeded, and restoring the
                     // previous working directory comes last so the relative GUID names still
                     // resolve during deletion.
-                    if (Directory.Exists(str2))
+                    if (Directory.Exists(copyDirectoryName))
                     {
-                        Directory.Delete(str2, true);
+                        Directory.Delete(copyDirectoryName, true);
                     }
-                    if (File.Exists(s))
+                    if (File.Exists(archiveName))
                     {
-                        File.Delete(s);
+                        File.Delete(archiveName);
                     }
-                    Helper.ChangeCurrentDirectory(text3);
+                    Helper.ChangeCurrentDirectory(previousDirectory);
                 }
             }
 
@@ -106,43 +106,43 @@ namespace Lantevan.WinNcc.NativeInterop
                 {
                     throw new ArgumentException(VeldetoApiWrapper.GetVeldetoReturnCodeExplanation(4), "archiveFilePath");
                 }
-                string fullPath = Path.GetFullPath(archiveFilePath);
-                string str2 = null;
-                int num3;
-                string str4 = null;
+                string archiveFullPath = Path.GetFullPath(archiveFilePath);
+                string archiveCopyName = null;
+                int returnCode;
+                string errorCodeMessage = null;
                 StringBuilder output = null;
-                string str6 = null;
+                string commandLine = null;
                 // Everything relative below resolves against the destination, so the archive copy
                 // and the extracted files both land there; the directory is created if it does not
                 // exist.
-                string text3 = Helper.ChangeCurrentDirectory(Path.GetFullPath(destinationDirectoryPath));
+                string previousDirectory = Helper.ChangeCurrentDirectory(Path.GetFullPath(destinationDirectoryPath));
                 if (string.IsNullOrEmpty(archiveFileExtension_))
                 {
                     archiveFileExtension_ = Helper.GetStringFromManagedResources("ArchiveFileExtension");
                 }
-                str2 = Helper.GenerateUniqueFileName() + archiveFileExtension_;
+                archiveCopyName = Helper.GenerateUniqueFileName() + archiveFileExtension_;
                 // The archive is copied under a GUID name into the destination first, so the
                 // command line never carries the caller's path, and the copy is removed in the
                 // finally block even if extraction fails.
                 try
                 {
-                    File.Copy(fullPath, str2);
+                    File.Copy(archiveFullPath, archiveCopyName);
                     output = new StringBuilder(0xffff);
-                    str6 = "e /x /c /n /gm /m /a \"" + str2 + "\"";
-                    num3 = Unlha(IntPtr.Zero, str6, output, (uint)output.Capacity);
-                    if (0 != num3)
+                    commandLine = "e /x /c /n /gm /m /a \"" + archiveCopyName + "\"";
+                    returnCode = Unlha(IntPtr.Zero, commandLine, output, (uint)output.Capacity);
+                    if (0 != returnCode)
                     {
-                        str4 = string.Format(Helper.GetStringFromManagedResources("ArchiveFunctionErrorCode"), num3);
-                        throw new Exception(VeldetoApiWrapper.GetVeldetoReturnCodeExplanation(0x45) + " " + str4);
+                        errorCodeMessage = string.Format(Helper.GetStringFromManagedResources("ArchiveFunctionErrorCode"), returnCode);
+                        throw new Exception(VeldetoApiWrapper.GetVeldetoReturnCodeExplanation(0x45) + " " + errorCodeMessage);
                     }
                 }
                 finally
                 {
-                    if (File.Exists(str2))
+                    if (File.Exists(archiveCopyName))
                     {
-                        File.Delete(str2);
+                        File.Delete(archiveCopyName);
                     }
-                    Helper.ChangeCurrentDirectory(text3);
+                    Helper.ChangeCurrentDirectory(previousDirectory);
                 }
             }
         }
