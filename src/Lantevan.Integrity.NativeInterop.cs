@@ -178,20 +178,20 @@ namespace Lantevan.WinNcc.NativeInterop
                 FileInfo[] files = sourceDI.GetFiles();
                 for (int i = 0; i < files.Length; i++)
                 {
-                    FileInfo info = files[i];
+                    FileInfo file = files[i];
                     // Existing files in the target are overwritten.
-                    info.CopyTo(Path.Combine(targetDI.FullName, info.Name), true);
+                    file.CopyTo(Path.Combine(targetDI.FullName, file.Name), true);
                 }
                 DirectoryInfo[] directories = sourceDI.GetDirectories();
                 for (int j = 0; j < directories.Length; j++)
                 {
-                    DirectoryInfo info3 = directories[j];
+                    DirectoryInfo directory = directories[j];
                     // Skips the copy's own root folder wherever it lies inside the source, which stops
                     // the copy from descending into its own output without end.
-                    if (info3.FullName != rootTargetDI.FullName)
+                    if (directory.FullName != rootTargetDI.FullName)
                     {
-                        DirectoryInfo target = targetDI.CreateSubdirectory(info3.Name);
-                        CopyAllDirectoryContents(info3, target, rootTargetDI);
+                        DirectoryInfo target = targetDI.CreateSubdirectory(directory.Name);
+                        CopyAllDirectoryContents(directory, target, rootTargetDI);
                     }
                 }
             }
@@ -209,8 +209,7 @@ namespace Lantevan.WinNcc.NativeInterop
 
             internal static string GenerateUniqueFileName()
             {
-                Guid guid = Guid.NewGuid();
-                return guid.ToString();
+                return Guid.NewGuid().ToString();
             }
 
             internal static string GetStringFromManagedResources(string stringName)
@@ -222,15 +221,15 @@ namespace Lantevan.WinNcc.NativeInterop
 
             internal static string GetStringFromNativeResources(uint stringID)
             {
-                IntPtr hINSTANCE = Marshal.GetHINSTANCE(typeof(Helper).Module);
+                IntPtr moduleHandle = Marshal.GetHINSTANCE(typeof(Helper).Module);
                 // 0x1001 characters leave room for 4096 characters plus the terminating null; the
                 // capacity is passed as the buffer size.
                 StringBuilder buffer = new StringBuilder(0x1001);
-                int num2 = LoadString(hINSTANCE, stringID, buffer, (uint)buffer.Capacity);
+                int length = LoadString(moduleHandle, stringID, buffer, (uint)buffer.Capacity);
                 // LoadString returns 0 when the string ID is missing from this module, and the
                 // Win32 error is then raised as an exception, so a missing explanation text throws
                 // instead of yielding an empty message.
-                if (0 == num2)
+                if (0 == length)
                 {
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 }
